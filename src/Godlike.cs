@@ -456,7 +456,7 @@ public class Godlike
             controller.Init();
             if(diagnostic){
                 controller.Render(Path.Combine(args[1],"Login.png"),"Play");
-                return controller.Get<Grid>("Home").Visibility!=Visibility.Collapsed
+                return controller.Get<Grid>("Home").Visibility!=Visibility.Hidden
                     || controller.Btn("Launch").IsEnabled || !controller.Btn("Connect").IsEnabled ? 3 : 0;
             }
             return app.Run(controller.window);
