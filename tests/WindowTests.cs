@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -44,10 +43,9 @@ public class WindowTests {
         var resources = Regex.Matches(code, @"\bEmbedded\(""([^""]+)""\)").Select(m => m.Groups[1].Value).ToList();
         Assert.Equal(3, resources.Count);
 
-        string framework = Setting("Framework");
-        var paths = Directory.GetFiles(framework, "*.dll").Append(Setting("Exe"));
-        using var context = new MetadataLoadContext(new PathAssemblyResolver(paths));
-        Assembly exe = context.LoadFromAssemblyPath(Setting("Exe"));
+        string path = Setting("Exe");
+        using var context = new MetadataLoadContext(new PathAssemblyResolver(Directory.GetFiles(Setting("Framework"), "*.dll").Append(path)));
+        Assembly exe = context.LoadFromAssemblyPath(path);
         Assert.Subset(exe.GetManifestResourceNames().ToHashSet(), resources.ToHashSet());
 
         // Types are looked up as XAML does: in the CLR namespaces that WPF maps to its presentation namespace.
