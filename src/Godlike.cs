@@ -124,13 +124,13 @@ public class Godlike
         motion=Get<CheckBox>("Effects").IsChecked==true;
         minimize=Get<CheckBox>("MinimizeAfter").IsChecked==true;
         if(motion){ timer.Start(); } else { timer.Stop(); }
+        // Reloads the feed first, so the saved or failed message below replaces its status text.
+        Refresh();
         try{
             Directory.CreateDirectory(Path.GetDirectoryName(prefs));
             File.WriteAllLines(prefs,new[]{"https://app.launcher-site.example/",motion?"on":"off",minimize?"on":"off"});
             Text("Message").Text="Настройки сохранены.";
         } catch { Text("Message").Text="Не удалось сохранить настройки на диске."; }
-        // Reloads the feed, which also rewrites the settings message with the connection status.
-        Refresh();
     }
     private static Announcement Offline(){
         return new Announcement{product="Godlike",version=Current,title="Godlike для Windows",body="Сейчас не удалось обновить новости сайта."};
@@ -182,7 +182,8 @@ public class Godlike
         Text("NewsTag").Text=(online?"Н О В О С Т И":"Л А У Н Ч Е Р")+"    /    "+info.version;
         // Re-renders the News page only if it is open, so the body shown matches the new info.
         if(page=="News") Page("News");
-        if(page=="Settings") Text("Message").Text=Text("Status").Text;
+        // Keeps a message that Save wrote while the feed was loading.
+        if(page=="Settings" && Text("Message").Text=="Проверка связи…") Text("Message").Text=Text("Status").Text;
     }
     private void Browse(string url){
         try {
