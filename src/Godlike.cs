@@ -128,7 +128,7 @@ public class Godlike
         Refresh();
         try{
             Directory.CreateDirectory(Path.GetDirectoryName(prefs));
-            File.WriteAllLines(prefs,new[]{"https://app.launcher-site.example/",motion?"on":"off",minimize?"on":"off"});
+            File.WriteAllLines(prefs,new[]{site,motion?"on":"off",minimize?"on":"off"});
             Text("Message").Text="Настройки сохранены.";
         } catch { Text("Message").Text="Не удалось сохранить настройки на диске."; }
     }
@@ -273,7 +273,7 @@ public class Godlike
             Text("Message").Text=Text("Status").Text;
         } else if(name=="Settings"){
             Details("П А Р А М Е Т Р Ы","Настройки","Новости загружаются с сайта. Вход в аккаунт происходит в браузере.","Сохранить","По умолчанию");
-            Get<TextBox>("Server").Text="https://app.launcher-site.example/";
+            Get<TextBox>("Server").Text=site;
             Get<CheckBox>("Effects").IsChecked=motion;
             Get<CheckBox>("MinimizeAfter").IsChecked=minimize;
             Text("Message").Text=Text("Status").Text;
@@ -393,7 +393,7 @@ public class Godlike
         Action("ExtraAction",delegate{
             switch(page){
                 case "Settings":
-                    Get<TextBox>("Server").Text="https://app.launcher-site.example/";
+                    Get<TextBox>("Server").Text=DefaultSite;
                     Get<CheckBox>("Effects").IsChecked=true;
                     Get<CheckBox>("MinimizeAfter").IsChecked=false;
                     break;
@@ -481,7 +481,7 @@ public class Godlike
     private static async Task<SignInResult> Call(string action,object body,string token=null){
         var serializer=new JavaScriptSerializer{MaxJsonLength=8192};
         using(var request=new HttpRequestMessage(HttpMethod.Post,
-            "https://app.launcher-site.example/api/launcher/"+action))
+            site+"api/launcher/"+action))
         {
             request.Content=new StringContent(serializer.Serialize(body),Encoding.UTF8,"application/json");
             if(token!=null) request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);
