@@ -353,9 +353,9 @@ public class Godlike
 
         // Scales the 1024×640 design down to fit the work area minus 20 px and never up. A
         // 1024×600 work area gives min(1, 0.98, 0.906)=0.906, a 928×580 window.
-        double natural=1,fit=(SystemParameters.WorkArea.Width-20)/1024,comfortable=Math.Min(natural,Math.Min(fit,(SystemParameters.WorkArea.Height-20)/640.0));
-        window.Width=1024*comfortable;
-        window.Height=640*comfortable;
+        double scale=Math.Min(1,Math.Min((SystemParameters.WorkArea.Width-20)/1024,(SystemParameters.WorkArea.Height-20)/640));
+        window.Width=1024*scale;
+        window.Height=640*scale;
 
         using(var reader=new StreamReader(Embedded("wordmark.txt"))){
             Get<System.Windows.Shapes.Path>("Wordmark").Data=Geometry.Parse(reader.ReadToEnd().Trim());
@@ -377,8 +377,7 @@ public class Godlike
         };
         Action("Brand",delegate{ Page("Play"); });
         Action("Read",delegate{ Page("News"); });
-        // Copies the loop variable so each button's handler gets its own view name.
-        foreach(string key in new[]{"Play","News","Settings","Account"}){ string n=key; Action(key,delegate{ Page(n); }); }
+        foreach(string key in new[]{"Play","News","Settings","Account"}){ Action(key,delegate{ Page(key); }); }
         Action("Launch",Launch);
         Action("Mini",delegate{ window.WindowState=WindowState.Minimized; });
         Action("CloseApp",window.Close);
@@ -485,24 +484,14 @@ public class Godlike
         {
             request.Content=new StringContent(serializer.Serialize(body),Encoding.UTF8,"application/json");
             if(token!=null) request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);
-            Task<HttpResponseMessage> pending=authClient.SendAsync(request);
-            using(HttpResponseMessage response=await pending){
-                if(response.StatusCode==HttpStatusCode.Gone){
-                    var expired=new SignInResult();
-                    expired.state="expired";
-                    return expired;
-                }
-                if(response.StatusCode==HttpStatusCode.Unauthorized){
-                    var invalid=new SignInResult();
-                    invalid.state="login";
-                    return invalid;
-                }
+            using(HttpResponseMessage response=await authClient.SendAsync(request)){
+                if(response.StatusCode==HttpStatusCode.Gone) return new SignInResult{state="expired"};
+                if(response.StatusCode==HttpStatusCode.Unauthorized) return new SignInResult{state="login"};
                 response.EnsureSuccessStatusCode();
                 if(response.Content.Headers.ContentType==null ||
                     response.Content.Headers.ContentType.MediaType!="application/json")
                     throw new Exception();
-                Task<string> data=response.Content.ReadAsStringAsync();
-                string json=await data;
+                string json=await response.Content.ReadAsStringAsync();
                 var result=serializer.Deserialize<SignInResult>(json);
                 if(result==null || result.state==null) throw new Exception();
                 return result;
