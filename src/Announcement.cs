@@ -1,8 +1,6 @@
 /*
  * Plain data holder with four publicly settable string properties and no logic.
  */
-using System.Net.Http;
-
 public class Announcement {
     public string product { get; set; }
     public string version { get; set; }
